@@ -21,13 +21,16 @@ namespace MercadoPagoNotifyWPF
                 return false;
 
             // Spaces and non-breaking spaces are removed, and a comma becomes the decimal point:
-            // "1234,56" gives 1234.56.
+            // "1234,56" gives 1234.56. With a comma, dots are thousands separators: "4.600,00"
+            // gives 4600.
             string normalized = text.Trim()
                 .Replace("\u00a0", "")
                 .Replace(" ", "")
                 .Trim()
-                .Replace("\"", "")
-                .Replace(',', '.');
+                .Replace("\"", "");
+            if (normalized.Contains(','))
+                normalized = normalized.Replace(".", "");
+            normalized = normalized.Replace(',', '.');
 
             // AllowDecimalPoint alone rejects signs and thousands separators.
             return decimal.TryParse(normalized, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount)

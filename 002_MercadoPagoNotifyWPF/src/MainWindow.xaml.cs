@@ -78,7 +78,7 @@ namespace MercadoPagoNotifyWPF
                 StartPetProgressTimer();
                 StartUpdateMonitor();
 
-                tts = new TTS(db.GetSetting("6ttsService", string.Empty));
+                tts = new TTS(db.GetSetting("voice", string.Empty));
                 soundPlayer = new PaymentSoundPlayer();
 
                 // Tray icon + poller
@@ -116,14 +116,14 @@ namespace MercadoPagoNotifyWPF
             // keeps what was already applied.
             try
             {
-                this.Width = int.Parse(db.GetSetting("appWidth", "480"));
-                this.Height = int.Parse(db.GetSetting("appHeight", "121"));
+                this.Width = int.Parse(db.GetSetting("win_width", "480"));
+                this.Height = int.Parse(db.GetSetting("win_height", "121"));
                 Left = int.Parse(db.GetSetting("hostLeft", "1200"));
                 Top = int.Parse(db.GetSetting("hostTop", "200"));
                 // Font size and opacity are parsed with the invariant culture, so "0.9" reads the
                 // same on every system locale.
-                lblDisplay.FontSize = double.Parse(db.GetSetting("displayFontSize", "18"), CultureInfo.InvariantCulture);
-                double savedOpacity = double.Parse(db.GetSetting("appOpacity", "0.9"), CultureInfo.InvariantCulture);
+                lblDisplay.FontSize = double.Parse(db.GetSetting("font_size", "18"), CultureInfo.InvariantCulture);
+                double savedOpacity = double.Parse(db.GetSetting("window_opacity", "0.9"), CultureInfo.InvariantCulture);
                 // Opacity is held to the range 0.5 to 1.0, so a bad setting can't make the widget
                 // invisible.
                 ApplyOpacity(Math.Max(0.5, Math.Min(1.0, savedOpacity)));
@@ -227,7 +227,7 @@ namespace MercadoPagoNotifyWPF
         {
             // A color the user picked replaces the gradient with a solid brush. Only the default
             // value gives the gradient.
-            string savedNightSky = db?.GetSetting("nightSkyBackground", "#010B1E") ?? "#010B1E";
+            string savedNightSky = db?.GetSetting("bg_color", "#010B1E") ?? "#010B1E";
             if (!string.Equals(savedNightSky, "#010B1E", StringComparison.OrdinalIgnoreCase))
             {
                 return BrushFromHex(savedNightSky);
@@ -264,7 +264,7 @@ namespace MercadoPagoNotifyWPF
 
         private Brush GetConfiguredDisplayTextBrush()
         {
-            return BrushFromHex(db?.GetSetting("displayFontColor", "#FFFFFF") ?? "#FFFFFF");
+            return BrushFromHex(db?.GetSetting("text_color", "#FFFFFF") ?? "#FFFFFF");
         }
 
         private Brush BrushFromHex(string hex)
@@ -546,7 +546,7 @@ namespace MercadoPagoNotifyWPF
                 // On failure the provider is left enabled but inactive with an "Authentication
                 // Required" status. The exception is rethrown so the prompt window sees the
                 // failure.
-                db.SaveSettings(new Dictionary<string, string> { { "enableTotalcoin", "true" }, { "totalcoinActive", "0" }, { "totalcoinStatus", "Authentication Required" }, { "totalcoinLastError", "Authentication Required" } });
+                db.SaveSettings(new Dictionary<string, string> { { "totalcoin_enabled", "true" }, { "totalcoinActive", "0" }, { "totalcoin_status", "Authentication Required" }, { "totalcoinLastError", "Authentication Required" } });
                 throw;
             }
         }
@@ -843,14 +843,14 @@ namespace MercadoPagoNotifyWPF
         private bool ShouldShowCompanion()
         {
             if (db == null || db.IsDisposed) return false;
-            bool shouldShow = db.GetSetting("showAvatar", "true").Equals("true", StringComparison.OrdinalIgnoreCase);
-            string pet = db.GetSetting("selectedAvatar", "Quantity");
+            bool shouldShow = db.GetSetting("pet_enabled", "true").Equals("true", StringComparison.OrdinalIgnoreCase);
+            string pet = db.GetSetting("pet_character", "Quantity");
             return shouldShow && !pet.Equals("none", StringComparison.OrdinalIgnoreCase) && !pet.Equals("none", StringComparison.OrdinalIgnoreCase) && !pet.Equals("**empty**", StringComparison.OrdinalIgnoreCase);
         }
 
         private string GetSelectedPetId()
         {
-            string pet = db?.GetSetting("selectedAvatar", "Quantity") ?? "Quantity";
+            string pet = db?.GetSetting("pet_character", "Quantity") ?? "Quantity";
             if (pet.Equals("none", StringComparison.OrdinalIgnoreCase) || pet.Equals("none", StringComparison.OrdinalIgnoreCase) || pet.Equals("**empty**", StringComparison.OrdinalIgnoreCase))
             {
                 return "Quantity";
@@ -1030,7 +1030,7 @@ namespace MercadoPagoNotifyWPF
 
         private double GetConfiguredCopUsdRate()
         {
-            if (double.TryParse(db?.GetSetting("copUsdRate", "4000"), NumberStyles.Any, CultureInfo.InvariantCulture, out double value))
+            if (double.TryParse(db?.GetSetting("popup_seconds", "4000"), NumberStyles.Any, CultureInfo.InvariantCulture, out double value))
             {
                 // Parsed values are held to the range 1 to 30. The 4.2 fallback is used only when
                 // the setting can't be parsed.
@@ -1508,8 +1508,8 @@ namespace MercadoPagoNotifyWPF
 
         private void PlayPaymentAlert(double amt, string complemento = null)
         {
-            string announce = db?.GetSetting("announceScope", "sound") ?? "sound";
-            string soundName = db?.GetSetting("plastickSoundFile", string.Empty) ?? string.Empty;
+            string announce = db?.GetSetting("notification_mode", "sound") ?? "sound";
+            string soundName = db?.GetSetting("sound_file", string.Empty) ?? string.Empty;
 
             // "sound" plays a sound, "amount" speaks the amount, and "both" does both. Any other
             // value produces no alert.
@@ -1704,7 +1704,7 @@ namespace MercadoPagoNotifyWPF
         {
             try
             {
-                var info = await UpdateChecker.CheckAsync(db?.GetSetting("updateManifestUrl", string.Empty) ?? string.Empty);
+                var info = await UpdateChecker.CheckAsync(db?.GetSetting("update_manifest_url", string.Empty) ?? string.Empty);
                 if (info?.HasUpdate == true)
                 {
                     // Pets announce an update only when its version differs from the one already
@@ -1752,7 +1752,7 @@ namespace MercadoPagoNotifyWPF
             try
             {
                 var info = await UpdateChecker.CheckAsync(
-                    db.GetSetting("updateManifestUrl", string.Empty));
+                    db.GetSetting("update_manifest_url", string.Empty));
                 if (!string.IsNullOrWhiteSpace(info?.Error))
                 {
                     MessageBox.Show("No se pudo comprobar la disponibilidad de actualizaciÃ³n.", "ActualizaciÃ³n", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -9,6 +9,11 @@ namespace MercadoPagoNotifyWPF
     /// </summary>
     public class PaymentSoundPlayer : IDisposable
     {
+        /// <summary>
+        /// Folder beside the executable that Settings lists the built-in sounds from.
+        /// </summary>
+        public const string BuiltInSoundFolder = "sounds";
+
         private System.Windows.Media.MediaPlayer player;
 
         /// <summary>

@@ -228,7 +228,7 @@ namespace MercadoPagoNotifyWPF
             try
             {
                 var totalcoinGmail = new GoogleOAuthGmailAuthProvider(db);
-                var session = await totalcoinGmail.AuthorizeAsync();
+                var session = await totalcoinGmail.AuthorizeAsync(System.Threading.CancellationToken.None);
                 // The OAuth result is saved straight away, without waiting for Save. This also
                 // turns off app-password mode and turns monitoring on, so the window's checkboxes
                 // are made to match.
@@ -275,7 +275,7 @@ namespace MercadoPagoNotifyWPF
             try
             {
                 var totalcoinGmail = new GoogleOAuthGmailAuthProvider(db);
-                await totalcoinGmail.DisconnectAsync();
+                await totalcoinGmail.DisconnectAsync(System.Threading.CancellationToken.None);
 
                 // The caller's callback runs only after the Google disconnect succeeds. If
                 // DisconnectAsync throws, monitoring and the stored settings are left as they

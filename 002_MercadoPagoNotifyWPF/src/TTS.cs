@@ -60,7 +60,7 @@ namespace MercadoPagoNotifyWPF
     // =============================================
     public class TTS : IDisposable
     {
-        private SpeechSynthesizer synth;
+        private System.Speech.Synthesis.SpeechSynthesizer synth;
         private readonly object sync = new object();
         private readonly SemaphoreSlim speechGate = new SemaphoreSlim(1, 1);
 
@@ -76,7 +76,7 @@ namespace MercadoPagoNotifyWPF
             Language = "繁體中文";
             try
             {
-                synth = new SpeechSynthesizer();
+                synth = new System.Speech.Synthesis.SpeechSynthesizer();
                 synth.SetOutputToDefaultAudioDevice();
                 synth.Volume = 100;
                 synth.Rate = 1;
@@ -269,10 +269,10 @@ namespace MercadoPagoNotifyWPF
             // If SelectedVoiceId no longer matches any voice, the first listed voice is used, and
             // only for the language decision.
             var voice = FindVoice(SelectedVoiceId) ?? AvailableVoices.FirstOrDefault();
-            // Spanish is used when Language is the Spanish code, or when Language is the zh-TW
-            // setting but the current voice's culture is Spanish. Any other Language value gives
-            // the Chinese wording.
-            bool isSpanish = string.Equals(Language, MercadoPagoNotifyWPF.Strings.CodeEs, StringComparison.OrdinalIgnoreCase)
+            // Spanish is used when Language starts with the Spanish code ("es", "es-AR", "es-ES"),
+            // or when Language is the zh-TW setting but the current voice's culture is Spanish.
+            // Any other Language value gives the Chinese wording.
+            bool isSpanish = (Language ?? "").StartsWith(MercadoPagoNotifyWPF.Strings.CodeEs, StringComparison.OrdinalIgnoreCase)
                 || (string.Equals(Language, MercadoPagoNotifyWPF.Strings.LanguageZhTw, StringComparison.OrdinalIgnoreCase) && voice != null && voice.Culture.TwoLetterISOLanguageName == MercadoPagoNotifyWPF.Strings.CodeEs);
             string safeProvider = string.IsNullOrWhiteSpace(provider) ? MercadoPagoNotifyWPF.Strings.ProviderGeneric : provider;
             Say(isSpanish

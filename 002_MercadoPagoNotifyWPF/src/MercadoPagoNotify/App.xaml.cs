@@ -9,6 +9,12 @@ namespace MercadoPagoNotify
     {
         public static SessionInfo CurrentSession { get; private set; }
 
+        [STAThread]
+        public static void Main()
+        {
+            new App().Run();
+        }
+
         /// <summary>
         /// async void, so an exception thrown after the first await is not returned to any caller.
         /// </summary>
