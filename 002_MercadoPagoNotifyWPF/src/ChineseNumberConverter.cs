@@ -21,7 +21,7 @@ namespace MercadoPagoNotifyWPF
         /// </summary>
         public static string Convert(double money)
         {
-            string[] strArray = money.ToString("0.00").Split(new char[] { '.' });
+            string[] strArray = money.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture).Split(new char[] { '.' });
             string intPath = strArray[0];
             string strB = strArray.Length > 1 ? strArray[1] : "00";
             string str = Dump(intPath) + "元";
