@@ -109,13 +109,8 @@ namespace MercadoPagoNotifyWPF
         {
             while (!token.IsCancellationRequested)
             {
-                var channels = new HashSet<string>(
-                    db.GetSetting("channels_enabled", "transfer,qr,card,pvs")
-                        .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(s => s.Trim()),
-                    StringComparer.OrdinalIgnoreCase);
-                await Run("Mercado Pago", () => PollMercadoPagoAsync(channels));
-                await Run("PVS", () => PollPvsAsync(channels));
+                await Run("Mercado Pago", PollMercadoPagoAsync);
+                await Run("PVS", PollPvsAsync);
                 await Run("Totalcoin", () => PollTotalcoinAsync(token));
                 try
                 {
@@ -141,8 +136,18 @@ namespace MercadoPagoNotifyWPF
             }
         }
 
-        private async Task PollMercadoPagoAsync(HashSet<string> channels)
+        private HashSet<string> EnabledChannels()
         {
+            return new HashSet<string>(
+                db.GetSetting("channels_enabled", "transfer,qr,card,pvs")
+                    .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(s => s.Trim()),
+                StringComparer.OrdinalIgnoreCase);
+        }
+
+        private async Task PollMercadoPagoAsync()
+        {
+            var channels = EnabledChannels();
             string token = db.GetSetting("mp_token", "").Trim();
             if (token.Length == 0 || !(channels.Contains(PaymentChannels.Transfer) || channels.Contains(PaymentChannels.Qr) || channels.Contains(PaymentChannels.Card)))
                 return;
@@ -180,8 +185,9 @@ namespace MercadoPagoNotifyWPF
             return (string)payment["operation_type"] == "money_transfer" ? PaymentChannels.Transfer : PaymentChannels.Qr;
         }
 
-        private async Task PollPvsAsync(HashSet<string> channels)
+        private async Task PollPvsAsync()
         {
+            var channels = EnabledChannels();
             string url = db.GetSetting("pvs_activity_url", "").Trim();
             if (!db.GetSetting("pvs_enabled", "false").Equals("true", StringComparison.OrdinalIgnoreCase)
                 || !channels.Contains(PaymentChannels.Pvs) || url.Length == 0)

@@ -25,7 +25,7 @@ namespace MercadoPagoNotifyWPF
     {
         private readonly Action<string> log;
         private readonly IGmailAuthProvider auth;
-        private readonly TotalcoinEmailParser parser = new TotalcoinEmailParser();
+        private readonly IEmailPaymentParser parser = new TotalcoinEmailParser();
         private readonly ImapClient client = new ImapClient();
         private uint uidValidity;
         private UniqueId? lastUid;
