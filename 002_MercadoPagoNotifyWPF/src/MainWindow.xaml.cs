@@ -79,6 +79,7 @@ namespace MercadoPagoNotifyWPF
                 StartUpdateMonitor();
 
                 tts = new TTS(db.GetSetting("voice", string.Empty));
+                tts.Language = db.GetSetting("language", "es-AR");
                 soundPlayer = new PaymentSoundPlayer();
 
                 // Tray icon + poller

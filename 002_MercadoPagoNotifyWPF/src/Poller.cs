@@ -28,6 +28,7 @@ namespace MercadoPagoNotifyWPF
         private string totalcoinSettingsInUse;
         private volatile bool totalcoinPaused;
         private volatile string totalcoinPausedSettings;
+        private bool storedUnannounced;
 
         public Poller(DB db, MainWindow mainWindow, TTS tts)
         {
@@ -112,6 +113,12 @@ namespace MercadoPagoNotifyWPF
                 await Run("Mercado Pago", PollMercadoPagoAsync);
                 await Run("PVS", PollPvsAsync);
                 await Run("Totalcoin", () => PollTotalcoinAsync(token));
+                // Payments stored without an announcement (earlier than the start) reach the list here.
+                if (storedUnannounced)
+                {
+                    storedUnannounced = false;
+                    _ = mainWindow.Dispatcher.BeginInvoke(new Action(mainWindow.UpdateDisplay));
+                }
                 try
                 {
                     await Task.Delay(Interval, token);
@@ -283,9 +290,13 @@ namespace MercadoPagoNotifyWPF
         private void Store(string provider, string externalId, DateTime paidAt, double amount, string sender, string concept)
         {
             if (string.IsNullOrWhiteSpace(externalId)
-                || !db.InsertPayment(provider, externalId, paidAt, amount, sender, concept)
-                || paidAt < startedAt)
+                || !db.InsertPayment(provider, externalId, paidAt, amount, sender, concept))
                 return;
+            if (paidAt < startedAt)
+            {
+                storedUnannounced = true;
+                return;
+            }
 
             var pay = new Dictionary<string, object>
             {
