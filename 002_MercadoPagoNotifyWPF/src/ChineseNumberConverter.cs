@@ -41,7 +41,8 @@ namespace MercadoPagoNotifyWPF
             {
                 str += "整";
             }
-            return str.Replace("零元", "整").Replace("零整", "整").Replace("零角", "");
+            // Below one unit, the zero yuan is dropped before the cents, so 0.5 gives "伍角".
+            return str.Replace("零元", strB == "00" ? "零元" : "").Replace("零整", "整").Replace("零角", "");
         }
 
         /// <summary>
@@ -66,8 +67,12 @@ namespace MercadoPagoNotifyWPF
                 var ch = input[i];
                 if (ch == '0')   //遇0则加“零”字，但需保证每个位段之间只出现一个。1000 不需要处理 但10000的万位段需要“零”
                 {
-                    // Adds a zero only when a nonzero digit already follows, so 1000 gets none.
-                    if (length > 0 && result.Length > 0 && result[0] != '零')
+                    // The lowest digit of a group still writes the group's unit when a higher digit
+                    // of the group is nonzero, so 200000 keeps its 万. Otherwise a zero is added only
+                    // when a nonzero digit already follows, so 1000 gets none.
+                    if (length == 0 && index > 0 && input.Substring(Math.Max(0, i - 3), Math.Min(4, i + 1)).Trim('0').Length > 0)
+                        result = BigUnits[index] + result;
+                    else if (length > 0 && result.Length > 0 && "零万亿".IndexOf(result[0]) < 0)
                         result = "零" + result;
                 }
                 else

@@ -1241,14 +1241,14 @@ namespace MercadoPagoNotifyWPF
 
         private async Task LogoutAsync(string message)
         {
+            // Setting isExiting first, before the message box, makes timer handlers and payment
+            // callbacks bail out while it is open, and lets OnClosing pass a real close through.
+            isExiting = true;
             if (!string.IsNullOrWhiteSpace(message))
             {
                 MessageBox.Show(message, "Sesión", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
-            // Setting isExiting first makes timer handlers and payment callbacks bail out, and
-            // lets OnClosing pass a real close through.
-            isExiting = true;
             membershipTimer?.Stop();
             deviceHeartbeatTimer?.Stop();
             activityPetTimer?.Stop();

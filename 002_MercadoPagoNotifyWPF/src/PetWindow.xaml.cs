@@ -184,6 +184,11 @@ namespace MercadoPagoNotifyWPF
             pet10PoseReturnTimer.Stop();
             ClearSpriteActionMotion();
             ApplyPetRootSize();
+            // A window that was a quantity baby never started roaming, so it starts now.
+            if (!IsQuantityBaby && IsLoaded && !moveTimer.IsEnabled)
+            {
+                ScheduleNextMove();
+            }
 
             if (IsPet10)
             {
@@ -362,23 +367,6 @@ namespace MercadoPagoNotifyWPF
             }
             EnsureTopmost();
 
-            if (leveledUp)
-            {
-                // The bubble text is set directly, and `ShowBubble` is called below with no
-                // argument so it keeps this text.
-                BubbleText.Text = string.Format(Pet10LevelUpFormat, level);
-            }
-            else if (amount > 0)
-            {
-                BubbleText.Text = string.Format(Pet10RewardFormat, CalculateCoins(amount));
-            }
-            else
-            {
-                BubbleText.Text = Pet10NoRewardMessage;
-            }
-
-            ShowBubble();
-
             if (IsPet10)
             {
                 if (leveledUp)
@@ -465,6 +453,25 @@ namespace MercadoPagoNotifyWPF
                 BounceHop();
                 FlashGlow();
             }
+
+            // The text is set after the character's action, which may show a line of its own, so
+            // the reward or level-up is what the bubble keeps.
+            if (leveledUp)
+            {
+                // The bubble text is set directly, and `ShowBubble` is called below with no
+                // argument so it keeps this text.
+                BubbleText.Text = string.Format(Pet10LevelUpFormat, level);
+            }
+            else if (amount > 0)
+            {
+                BubbleText.Text = string.Format(Pet10RewardFormat, CalculateCoins(amount));
+            }
+            else
+            {
+                BubbleText.Text = Pet10NoRewardMessage;
+            }
+
+            ShowBubble();
         }
 
         public void ApplyProgress(int level, double progress, double totalAmount, int onlineMinutes)

@@ -200,9 +200,9 @@ namespace MercadoPagoNotifyWPF
                 }
 
                 // This check runs for every non-empty header, not only Authorization, so the first
-                // value shaped like three dot-separated base64url segments is returned, even from
-                // a header earlier in the JSON order.
-                Match token = Regex.Match(value, @"([A-Za-z0-9-_]+\.[A-Za-z0-9-_]+\.[A-Za-z0-9-_]+)");
+                // value shaped like a JWT (three dot-separated base64url segments, the first
+                // starting with "eyJ") is returned, even from a header earlier in the JSON order.
+                Match token = Regex.Match(value, @"(eyJ[A-Za-z0-9-_]*\.[A-Za-z0-9-_]+\.[A-Za-z0-9-_]+)");
                 if (token.Success)
                 {
                     return token.Groups[1].Value;

@@ -20,6 +20,8 @@ namespace MercadoPagoNotifyWPF
         private readonly PaymentSoundPlayer previewSound = new();
         private readonly List<BuiltInSound> builtInSounds = new();
         private readonly double originalOpacity;
+        private readonly string originalVoiceId;
+        private readonly string originalLanguage;
         private bool saved;
         private bool isAuthorizing;
         private readonly Action disableTotalcoin;
@@ -34,6 +36,10 @@ namespace MercadoPagoNotifyWPF
             InitializeComponent();
             this.db = db;
             this.tts = tts;
+            // The live voice and language, given back on a close without saving, since "Probar
+            // voz" changes them.
+            originalVoiceId = tts?.SelectedVoiceId;
+            originalLanguage = tts?.Language;
             this.disableTotalcoin = disableTotalcoin;
             // The pending colors start from the stored values, so Save writes back the current
             // colors when no picker was used.
@@ -135,9 +141,9 @@ namespace MercadoPagoNotifyWPF
                 txtWidth.Text = db.GetSetting("win_width", "320");
                 txtHeight.Text = db.GetSetting("win_height", "135");
                 txtFontSize.Text = db.GetSetting("font_size", "14");
-                // Unlike the constructor, this uses Parse and not TryParse, so a malformed stored
-                // value throws here.
-                var opacity = double.Parse(db.GetSetting("window_opacity", "1.0"), System.Globalization.CultureInfo.InvariantCulture);
+                // Like the constructor, a malformed stored value falls back to fully opaque.
+                var opacity = double.TryParse(db.GetSetting("window_opacity", "1.0"), System.Globalization.NumberStyles.Any,
+                    System.Globalization.CultureInfo.InvariantCulture, out double storedOpacity) ? storedOpacity : 1.0;
                 sldOpacity.Value = opacity;
                 LoadPetCharacters();
 
@@ -702,6 +708,11 @@ namespace MercadoPagoNotifyWPF
             // since it is now the stored one.
             if (!saved)
                 OpacityPreviewChanged?.Invoke(Math.Max(0.5, Math.Min(1.0, originalOpacity)));
+            if (!saved && tts != null)
+            {
+                tts.SetVoice(originalVoiceId);
+                tts.Language = originalLanguage;
+            }
             previewSound.Dispose();
             base.OnClosed(e);
         }

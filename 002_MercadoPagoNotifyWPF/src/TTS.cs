@@ -52,7 +52,7 @@ namespace MercadoPagoNotifyWPF
         public string Engine { get; set; }
         public string Gender { get; set; }
         public bool IsSpeakableBySapi { get; set; }  // 是否可由 SpeechSynthesizer 直接播放
-        public override string ToString() => $"{DisplayName} ({Culture.DisplayName}";
+        public override string ToString() => $"{DisplayName} ({Culture.DisplayName})";
     }
 
     // =============================================
@@ -320,10 +320,12 @@ namespace MercadoPagoNotifyWPF
                                     ?? AvailableVoices.FirstOrDefault(v => v.IsSpeakableBySapi);
                         if (fallback != null)
                         {
-                            // SelectVoice runs here without taking sync, unlike the other branch.
-                            // It changes SelectedVoiceId as well, so later announcements also use
-                            // the fallback voice.
-                            SelectVoice(fallback);
+                            // SelectVoice changes SelectedVoiceId as well, so later announcements
+                            // also use the fallback voice.
+                            lock (sync)
+                            {
+                                SelectVoice(fallback);
+                            }
                         }
                     }
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -183,13 +184,14 @@ public static class SpanishNumberConverter
         if (number < 1000000)
         {
             var thousands = number / 1000;
-            // A single thousand is "mil" rather than "uno mil", e.g. 1500 gives "mil quinientos".
-            return (thousands == 1 ? "mil" : SpanishNumberToWords(thousands) + " mil") +
+            // A single thousand is "mil" rather than "uno mil", e.g. 1500 gives "mil quinientos",
+            // and a final "uno" shortens before "mil", e.g. 21000 gives "veintiún mil".
+            return (thousands == 1 ? "mil" : ShortenUno(SpanishNumberToWords(thousands)) + " mil") +
                    (number % 1000 == 0 ? "" : " " + SpanishNumberToWords(number % 1000));
         }
 
         var millions = number / 1000000;
-        return (millions == 1 ? "un millón" : SpanishNumberToWords(millions) + " millones") +
+        return (millions == 1 ? "un millón" : ShortenUno(SpanishNumberToWords(millions)) + " millones") +
                (number % 1000000 == 0 ? "" : " " + SpanishNumberToWords(number % 1000000));
     }
 
@@ -213,7 +215,14 @@ public static class SpanishNumberConverter
         // The sign comes from the rounded amount, because the words were built from its absolute
         // value.
         var result = (amount < 0 ? "menos " : "") + words + (integer == 1 ? " Peso" : " Pesos");
-        return cents > 0 ? $"{result} con {SpanishNumberToWords(cents)} centavo{(cents == 1 ? "" : "s")}" : result;
+        return cents > 0 ? $"{result} con {ShortenUno(SpanishNumberToWords(cents))} centavo{(cents == 1 ? "" : "s")}" : result;
+    }
+
+    // Before a noun or "mil", a final "uno" shortens: "uno" gives "un", "veintiuno" gives "veintiún".
+    private static string ShortenUno(string words)
+    {
+        if (!words.EndsWith("uno", StringComparison.Ordinal)) return words;
+        return words.Substring(0, words.Length - 3) + (words.EndsWith("veintiuno", StringComparison.Ordinal) ? "ún" : "un");
     }
 
     public static bool TryParseArgentineAmount(string? text, out decimal amount)
@@ -222,11 +231,13 @@ public static class SpanishNumberConverter
         if (string.IsNullOrWhiteSpace(text)) return false;
         // Currency markers are stripped first. When a comma is present, dots are treated as
         // thousands separators and the comma as the decimal point, so "$ 1.234,56" parses as
-        // 1234.56. Without a comma, a dot is read as the decimal point, so "1.234" parses as
-        // 1.234.
+        // 1234.56. Without a comma, dots between groups of three digits are thousands
+        // separators, so "1.234" parses as 1234, and any other dot is the decimal point.
         var normalized = text.Trim().Replace("$", "").Replace("ARS", "").Trim();
         if (normalized.Contains(","))
             normalized = normalized.Replace(".", "").Replace(',', '.');
+        else if (Regex.IsMatch(normalized, @"^\d{1,3}(\.\d{3})+$"))
+            normalized = normalized.Replace(".", "");
         return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
     }
 }

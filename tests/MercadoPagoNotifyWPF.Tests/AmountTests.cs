@@ -21,6 +21,7 @@ public class AmountTests
     [InlineData(5500, "伍仟伍佰元整")]
     [InlineData(5500.5, "伍仟伍佰元伍角")]
     [InlineData(10005, "壹万零伍元整")]
+    [InlineData(200000, "贰拾万元整")]
     public void ChineseWordsOfAnAmount(double amount, string words)
     {
         Assert.Equal(words, ChineseNumberConverter.Convert(amount));
@@ -50,6 +51,10 @@ public class AmountTests
         Assert.Equal(4600m, thousands);
         Assert.True(ArgentineCurrencyParser.TryParse("1234.56", out decimal withDot));
         Assert.Equal(1234.56m, withDot);
+        Assert.True(ArgentineCurrencyParser.TryParse("15.000", out decimal noCents));
+        Assert.Equal(15000m, noCents);
+        Assert.True(SpanishNumberConverter.TryParseArgentineAmount("$ 15.000", out decimal spelled));
+        Assert.Equal(15000m, spelled);
         Assert.False(ArgentineCurrencyParser.TryParse("-5,00", out _));
         Assert.False(ArgentineCurrencyParser.TryParse("+5", out _));
         Assert.False(ArgentineCurrencyParser.TryParse("Monto", out _));
@@ -62,6 +67,10 @@ public class AmountTests
         Assert.Equal(4600m, amount);
         Assert.True(ArgentineCurrencyParser.TryExtract("Total: 1.234,56", out decimal withCents));
         Assert.Equal(1234.56m, withCents);
+        Assert.True(ArgentineCurrencyParser.TryExtract("Total: 1234.56", out decimal withDot));
+        Assert.Equal(1234.56m, withDot);
+        Assert.True(ArgentineCurrencyParser.TryExtract("Monto $15.000 acreditado", out decimal noCents));
+        Assert.Equal(15000m, noCents);
         Assert.False(ArgentineCurrencyParser.TryExtract("Oferta especial", out _));
     }
 }
