@@ -21,8 +21,8 @@ namespace MercadoPagoNotifyWPF
         public const string OneCoreTokenSeparator = @"\";
         public const string OneCoreVoiceNotFoundPrefix = "Voz OneCore no encontrada: ";
 
-        public const string EngineSapiOneCore = "SAPI";
-        public const string EngineSapi32 = "OneCore";
+        public const string EngineSapi = "SAPI";
+        public const string EngineOneCore = "OneCore";
         public const string EnglishMarker = "English";
         public const string SpanishMarker = "Spanish";
 

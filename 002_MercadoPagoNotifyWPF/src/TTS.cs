@@ -96,14 +96,14 @@ namespace MercadoPagoNotifyWPF
                         DisplayName = info.Name,
                         Culture = info.Culture,
                         Gender = info.Gender.ToString(),
-                        Engine = MercadoPagoNotifyWPF.Strings.EngineSapiOneCore,
+                        Engine = MercadoPagoNotifyWPF.Strings.EngineSapi,
                         IsSpeakableBySapi = true
                     });
                 }
 
                 // This runs after the SAPI voices are added, so its duplicate check against Id
                 // skips tokens that SAPI already lists.
-                LoadOfficeSapiVoices();
+                LoadOneCoreVoices();
 
                 foreach (var v in AvailableVoices)
                 {
@@ -126,7 +126,7 @@ namespace MercadoPagoNotifyWPF
             }
         }
 
-        private void LoadOfficeSapiVoices()
+        private void LoadOneCoreVoices()
         {
             using (var tokenKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Strings.TokensRoot))
             {
@@ -150,7 +150,7 @@ namespace MercadoPagoNotifyWPF
                             Id = id,
                             DisplayName = title,
                             Culture = ResolveCulture(languages, title),
-                            Engine = MercadoPagoNotifyWPF.Strings.EngineSapi32,
+                            Engine = MercadoPagoNotifyWPF.Strings.EngineOneCore,
                             IsSpeakableBySapi = false
                         });
                     }
@@ -300,7 +300,7 @@ namespace MercadoPagoNotifyWPF
             try
             {
                 // Registry-only voices are spoken through the OneCore synthesizer (SAPI can't play them).
-                if (voice != null && voice.Engine == MercadoPagoNotifyWPF.Strings.EngineSapi32)
+                if (voice != null && voice.Engine == MercadoPagoNotifyWPF.Strings.EngineOneCore)
                 {
                     try
                     {
