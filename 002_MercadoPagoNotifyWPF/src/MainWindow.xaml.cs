@@ -228,10 +228,10 @@ namespace MercadoPagoNotifyWPF
         {
             // A color the user picked replaces the gradient with a solid brush. Only the default
             // value gives the gradient.
-            string savedNightSky = db?.GetSetting("bg_color", "#010B1E") ?? "#010B1E";
-            if (!string.Equals(savedNightSky, "#010B1E", StringComparison.OrdinalIgnoreCase))
+            string savedBgColor = db?.GetSetting("bg_color", "#010B1E") ?? "#010B1E";
+            if (!string.Equals(savedBgColor, "#010B1E", StringComparison.OrdinalIgnoreCase))
             {
-                return BrushFromHex(savedNightSky);
+                return BrushFromHex(savedBgColor);
             }
 
             return new LinearGradientBrush
@@ -744,8 +744,8 @@ namespace MercadoPagoNotifyWPF
             // are used instead.
             string company = pay.ContainsKey("emisor") ? pay["emisor"]?.ToString() : "w";
             string dateValue = pay.ContainsKey("fecha") ? pay["fecha"]?.ToString() : DateTime.Now.ToString("yyyy-MM-dd");
-            double copUsdRate = GetConfiguredCopUsdRate();
-            paymentPopupWindow = new PaymentPopupWindow(amount, company, paymentMethod, dateValue, copUsdRate, receiptTheme);
+            double popupSeconds = GetConfiguredPopupSeconds();
+            paymentPopupWindow = new PaymentPopupWindow(amount, company, paymentMethod, dateValue, popupSeconds, receiptTheme);
             paymentPopupWindow.Owner = this;
             paymentPopupWindow.Closed += PaymentPopupWindow_Closed;
             paymentPopupWindow.Show();
@@ -1029,7 +1029,7 @@ namespace MercadoPagoNotifyWPF
             petWindow = null;
         }
 
-        private double GetConfiguredCopUsdRate()
+        private double GetConfiguredPopupSeconds()
         {
             if (double.TryParse(db?.GetSetting("popup_seconds", "4000"), NumberStyles.Any, CultureInfo.InvariantCulture, out double value))
             {
@@ -1196,10 +1196,10 @@ namespace MercadoPagoNotifyWPF
 
         private void Logout()
         {
-            PrintBtn_Click(null, null);
+            LogoutBtn_Click(null, null);
         }
 
-        private async void PrintBtn_Click(object sender, RoutedEventArgs e)
+        private async void LogoutBtn_Click(object sender, RoutedEventArgs e)
         {
             if (isLoggingOut || isExiting)
             {
