@@ -63,7 +63,7 @@ namespace MercadoPagoNotifyWPF
             // Clears the stored refresh token and manifest fields before the browser flow, so a
             // cancelled or failed authorization leaves the account disconnected rather than tied
             // to a previous client id.
-            SaveManifestSnapshot();
+            ClearManifestSnapshot();
             var secrets = new ClientSecrets
             {
                 ClientId = clientId,
@@ -96,7 +96,7 @@ namespace MercadoPagoNotifyWPF
                 throw;
             }
             // Google may omit a refresh token on re-consent, so the one already stored is used
-            // instead; but SaveManifestSnapshot has just cleared that setting, so in practice only
+            // instead; but ClearManifestSnapshot has just cleared that setting, so in practice only
             // the broker's datastore can supply it.
             string refresh = credential.Token?.RefreshToken ?? store.Unprotect(db.GetSetting(Const.OAuthRefreshToken, Const.Empty));
             if (string.IsNullOrWhiteSpace(refresh)) throw new InvalidOperationException(Const.OAuthRefreshTokenMissing);
@@ -239,7 +239,7 @@ namespace MercadoPagoNotifyWPF
             }
         }
 
-        private void SaveManifestSnapshot()
+        private void ClearManifestSnapshot()
         {
             db.SaveSettings(new System.Collections.Generic.Dictionary<string, string>
             {
